@@ -1,0 +1,56 @@
+namespace Elnerex.Wildcat.RestClient.Properties {
+    
+    
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "16.7.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://sharepoint-qa.example:18306/_vti_bin/UserGroup.asmx")]
+        public string Elnerex_Wildcat_RestClient_SharePointUserGroup_UserGroup {
+            get {
+                return ((string)(this["Elnerex_Wildcat_RestClient_SharePointUserGroup_UserGroup"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://sharepoint.example/_vti_bin/Lists.asmx")]
+        public string Elnerex_Wildcat_RestClient_SharePointLists_Lists {
+            get {
+                return ((string)(this["Elnerex_Wildcat_RestClient_SharePointLists_Lists"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://sharepoint.example/_vti_bin/SiteData.asmx")]
+        public string Elnerex_Wildcat_RestClient_SharePointSiteData_SiteData {
+            get {
+                return ((string)(this["Elnerex_Wildcat_RestClient_SharePointSiteData_SiteData"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://sharepoint.example/_vti_bin/Copy.asmx")]
+        public string Elnerex_Wildcat_RestClient_SharePointCopy_Copy {
+            get {
+                return ((string)(this["Elnerex_Wildcat_RestClient_SharePointCopy_Copy"]));
+            }
+        }
+    }
+}
