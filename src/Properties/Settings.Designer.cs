@@ -52,5 +52,32 @@ namespace Elnerex.Wildcat.RestClient.Properties {
                 return ((string)(this["Elnerex_Wildcat_RestClient_SharePointCopy_Copy"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.googleapis.com/drive/v3/")]
+        public string GoogleDriveApiBase {
+            get {
+                return ((string)(this["GoogleDriveApiBase"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://accounts.google.com/o/oauth2/v2/auth")]
+        public string GoogleOAuthAuthorizationUrl {
+            get {
+                return ((string)(this["GoogleOAuthAuthorizationUrl"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://oauth2.googleapis.com/token")]
+        public string GoogleOAuthTokenUrl {
+            get {
+                return ((string)(this["GoogleOAuthTokenUrl"]));
+            }
+        }
     }
 }

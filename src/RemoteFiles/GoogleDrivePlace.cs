@@ -25,7 +25,7 @@ using System.Windows.Forms;
 
 namespace Elnerex.Wildcat.RestClient.RemoteFiles
 {
-    public class GoogleDrivePlace : IGoogleDriveRemoteFilePlace
+    public class GoogleDrivePlace : IGoogleDriveRemoteFilePlace, IRemoteFilePlaceEx, IRemoteFilePlaceErrorHandling
     {
         private class RemotePair
         {
@@ -1321,7 +1321,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             else
             {
                 return new GoogleDriveService(new BaseClientService.Initializer() { HttpClientInitializer = ClientCredential, 
-                    ApplicationName = AppName });
+                    ApplicationName = AppName, BaseUri = string.IsNullOrEmpty(Settings.Default.GoogleDriveApiBase) ? null : Settings.Default.GoogleDriveApiBase });
             }
         }
 
