@@ -39,9 +39,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 {
                     return await action();
                 }
-                catch (Exception ex) when (attempt < c_defaultRetryCount && !cancellationToken.IsCancellationRequested && m_isTransient(ex))
+                catch (Exception ex) when (attempt < c_defaultRetryCount && m_isTransient(ex))
                 {
-                    // tried again below, after the delay
+                    // tried again below, after a delay that ends early when the caller cancels
                 }
                 await Task.Delay(delay, cancellationToken);
                 delay = TimeSpan.FromTicks(delay.Ticks * 2);
