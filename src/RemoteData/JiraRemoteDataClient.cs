@@ -9,7 +9,6 @@ using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Elnerex.Contract.OLE;
 using Elnerex.IO.Log;
 using Elnerex.IO.Utilities;
 using Elnerex.UI.Controls;

@@ -2,12 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using Elnerex.IO.Utilities;
-using Elnerex.UI;
 using Elnerex.UI.WPF;
-using Elnerex.Wildcat.RestClient.Connectors;
-using Elnerex.Wildcat.RestClient.Connectors.Jira;
-using Elnerex.Wildcat.RestClient.Connectors.Jira.Cloud;
-using Elnerex.Wildcat.RestClient.Connectors.Jira.DataCenter;
 using Elnerex.Wildcat.RestClient.Properties;
 using Elnerex.Wildcat.RestClient.Utils;
 

@@ -23,7 +23,6 @@ using System.Linq;
 using Microsoft.Identity.Client;
 using System.Xml.XPath;
 using System.Xml;
-using Elnerex.UI.Controls.EmjButtons;
 
 namespace Elnerex.Wildcat.RestClient.RemoteFiles
 {
