@@ -46,7 +46,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         public static string BuildOnPremisesId(string siteUri)
         {
             Uri uri = new Uri(siteUri);
-            string rslt = uri.GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.StrongPort, UriFormat.UriEscaped).ToLower();
+            string rslt = uri.GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.Port, UriFormat.UriEscaped).ToLower();
             rslt = Base64.ToRFC4648Section5(Encoding.UTF8.GetBytes(rslt));
             return rslt;
         }
