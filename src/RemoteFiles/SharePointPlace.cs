@@ -1596,7 +1596,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                     // The cached checkout value is set to "id;name", the format
                     // TrimUserIdFromAttribute and TrimUserNameFromAttribute split.
                     ColumnData data = new ColumnData(this.CurrentUser.Id + ";" + this.CurrentUser.Name, null);
-                    file.KeyValuePairs[cCheckoutUserKey] = data;
+                    file.KeyValuePairs[cCheckoutUserIdKey] = data;
                 }
             }
 
