@@ -86,21 +86,7 @@ namespace Microsoft.Graph
         public Indexed Lists => new Indexed(m_client, Url + "/lists");
         public Indexed Items => new Indexed(m_client, Url + "/items");
         public RequestBuilder DriveItem => new RequestBuilder(m_client, Url + "/driveItem");
-        public CreateUploadSessionRequestBuilder CreateUploadSession() => new CreateUploadSessionRequestBuilder(m_client, Url + "/createUploadSession");
-    }
-
-    public class CreateUploadSessionRequestBuilder
-    {
-        readonly GraphServiceClient m_client;
-        readonly string m_url;
-
-        internal CreateUploadSessionRequestBuilder(GraphServiceClient client, string url)
-        {
-            m_client = client;
-            m_url = url;
-        }
-
-        public CreateUploadSessionRequest Request() => new CreateUploadSessionRequest(m_client, m_url);
+        public CreateUploadSessionRequest CreateUploadSession() => new CreateUploadSessionRequest(m_client, Url + "/createUploadSession");
     }
 
     public class CreateUploadSessionRequest
@@ -113,6 +99,9 @@ namespace Microsoft.Graph
             m_client = client;
             m_url = url;
         }
+
+        // The request has no options to set: the builder is the request.
+        public CreateUploadSessionRequest Request() => this;
 
         public async Task<UploadSession> PostAsync(CancellationToken ct)
         {

@@ -365,6 +365,17 @@ namespace O365Comm.Connectors
 
         internal JObject Row { get; private set; }
 
+        // Adds a file or folder to the parent folder, or to the library's root, and caches it.
+        internal static async Task<Item> AddAsync(List list, Item parent, string call, HttpContent content, CancellationToken ct)
+        {
+            string under = parent?.ServerRelativeUrl ?? list.ServerRelativeUrl;
+            var row = await IO.SendAsync(list.Site.Authorization, HttpMethod.Post,
+                new Uri(list.Site.Uri, $"_api/web/GetFolderByServerRelativeUrl('{Quote(under)}')/{call}"), content, ct).ConfigureAwait(false);
+            Item item = Create(list, row);
+            list.Put(item);
+            return item;
+        }
+
         internal string Field(string name) => KeyValuePairs.TryGetValue(name, out var data) ? data.Value : null;
 
         internal static HttpContent Json(JObject body) => new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json");
@@ -395,13 +406,9 @@ namespace O365Comm.Connectors
         // Adds a new file with the content of localPath to the folder, or to the library's root.
         public static async Task<File> CreateAsync(string localPath, string fileName, List list, Folder folder)
         {
-            string parent = folder?.ServerRelativeUrl ?? list.ServerRelativeUrl;
-            var row = await IO.SendAsync(list.Site.Authorization, HttpMethod.Post,
-                new Uri(list.Site.Uri, $"_api/web/GetFolderByServerRelativeUrl('{Quote(parent)}')/Files/add(url='{Quote(fileName)}',overwrite=false)"),
+            var file = await AddAsync(list, folder, $"Files/add(url='{Quote(fileName)}',overwrite=false)",
                 new ByteArrayContent(System.IO.File.ReadAllBytes(localPath)), CancellationToken.None).ConfigureAwait(false);
-            var file = new File(list, row);
-            list.Put(file);
-            return file;
+            return (File)file;
         }
 
         // checkinType: 0 minor, 1 major, 2 overwrite.
@@ -445,13 +452,7 @@ namespace O365Comm.Connectors
         // Adds a folder to the parent folder, or to the library's root.
         public static async Task<Folder> CreateAsync(string name, List list, Item parent, CancellationToken ct)
         {
-            string under = parent?.ServerRelativeUrl ?? list.ServerRelativeUrl;
-            var row = await IO.SendAsync(list.Site.Authorization, HttpMethod.Post,
-                new Uri(list.Site.Uri, $"_api/web/GetFolderByServerRelativeUrl('{Quote(under)}')/Folders/add(url='{Quote(name)}')"),
-                new StringContent(string.Empty), ct).ConfigureAwait(false);
-            var folder = new Folder(list, row);
-            list.Put(folder);
-            return folder;
+            return (Folder)await AddAsync(list, parent, $"Folders/add(url='{Quote(name)}')", new StringContent(string.Empty), ct).ConfigureAwait(false);
         }
     }
 
