@@ -430,7 +430,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 // Non-flat styles need each issue's parent, and link styles need its issue links,
                 // so both are requested on top of the mapped fields.
                 if (query.Options.ListStyle != JiraQueryListStyle.Flat) fieldIds.Add("parent");
-                if (query.Options.LinkedIssueStyle != JiraQueryLinkStyle.NoLink) fieldIds.Add("issuelinks");
+                if (query.Options.LinkedIssueStyle != JiraQueryLinkStyle.None) fieldIds.Add("issuelinks");
 
                 // At most c_maxIssueCount (500) issues are imported per query.
                 var issueList = await LoadIssuesAsync(query.Filter.FilterId, fieldIds, c_maxIssueCount);
@@ -505,10 +505,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         {
             var result = new JArray();
 
-            // Styles other than Tree and Flat fall through and yield an empty array.
+            // Styles other than Hierarchical and Flat fall through and yield an empty array.
             switch (listStyle)
             {
-                case JiraQueryListStyle.Tree:
+                case JiraQueryListStyle.Hierarchical:
                 {
                     var hierarchy = new Dictionary<string, List<string>>();
                     
@@ -657,7 +657,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 var query = queryObject.ToObject<JiraQuery>();
                 var fieldIds = query.Mappings.Select(m => m.FieldId).ToList();
                 if (query.Options.ListStyle != JiraQueryListStyle.Flat) fieldIds.Add("parent");
-                if (query.Options.LinkedIssueStyle != JiraQueryLinkStyle.NoLink)fieldIds.Add("issuelinks");
+                if (query.Options.LinkedIssueStyle != JiraQueryLinkStyle.None)fieldIds.Add("issuelinks");
 
                 var issue = await GetIssueAsync(itemId, fieldIds);
                 var fieldDescriptions = await LoadAllFieldDescriptionsAsync();

@@ -92,6 +92,11 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         [EnumMember(Value = "notes")]
         Notes,
         [EnumMember(Value = "comments")]
-        Comments
+        Comments,
+        /// <summary>
+        /// No target; last, so the other members keep their values.
+        /// </summary>
+        [EnumMember(Value = "none")]
+        None
     }
 }
