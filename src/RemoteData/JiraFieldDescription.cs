@@ -39,11 +39,11 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
 
         public bool IsGroupSuggested => GroupSuggestedOrder > 0;
 
-        public int GroupSuggestedOrder => c_buildInFields.TryGetValue(Id, out var field) ? field.GroupOrder : 0;
+        public int GroupSuggestedOrder => c_buildInFields.TryGetValue(Id, out var builtIn) ? builtIn.GroupOrder : 0;
 
         public bool IsMappedByDefault => MappedByDefaultOrder > 0;
 
-        public int MappedByDefaultOrder => c_buildInFields.TryGetValue(Id, out var field) ? field.MappedOrder : 0;
+        public int MappedByDefaultOrder => c_buildInFields.TryGetValue(Id, out var builtIn) ? builtIn.MappedOrder : 0;
 
         public TopicField TopicFieldDefault => TopicFields.FirstOrDefault();
 
@@ -64,7 +64,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         /// </summary>
         public static TopicField? GetBuildInTopicFieldDefault(string fieldId)
         {
-            return c_buildInFields.TryGetValue(fieldId ?? string.Empty, out var field) ? field.Options[0] : (TopicField?)null;
+            return c_buildInFields.TryGetValue(fieldId ?? string.Empty, out var builtIn) ? builtIn.Options[0] : (TopicField?)null;
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         {
             get
             {
-                if (c_buildInFields.TryGetValue(Id, out var field))
+                if (c_buildInFields.TryGetValue(Id, out var builtIn))
                 {
-                    return field.Options;
+                    return builtIn.Options;
                 }
                 switch (ValueType)
                 {

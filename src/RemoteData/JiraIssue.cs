@@ -63,7 +63,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             {
                 return Enumerable.Empty<string>();
             }
-            var values = field.Value is JArray array ? array.Children() : new[] { field.Value };
+            var values = field.Value as JArray ?? (IEnumerable<JToken>)new[] { field.Value };
             return values
                 .Select(v => v is JObject o ? JiraIssueUtilities.Text(o[JiraApi.Name] ?? o[JiraApi.DisplayName] ?? o[JiraApi.Value]) : JiraIssueUtilities.Text(v))
                 .Where(v => v != null)
