@@ -15,6 +15,7 @@ namespace StandInServers
         // One line a service: it is made with the server and the data folder, and answers the prefixes it declares.
         static readonly Func<StandInServer, StandInService>[] ServiceFactories =
         {
+            server => new JiraService(server),
         };
 
         readonly HttpListener m_listener = new HttpListener();
