@@ -16,6 +16,7 @@ namespace StandInServers
         static readonly Func<StandInServer, StandInService>[] ServiceFactories =
         {
             server => new JiraService(server),
+            server => new DriveService(server),
         };
 
         readonly HttpListener m_listener = new HttpListener();
