@@ -41,8 +41,8 @@ namespace StandInServers
         public string BaseAddress { get; }
         public string DataFolder { get; }
 
-        // The sample data that ships beside the program.
-        public static string SampleData => Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data");
+        // The sample data that ships beside the program (CodeBase: a test runner may run a shadow copy of it).
+        public static string SampleData => Path.Combine(Path.GetDirectoryName(new Uri(typeof(StandInServer).Assembly.CodeBase).LocalPath), "data");
 
         // Starts the server on the port given, or on a free one for 0.
         public static StandInServer Start(int port = 0, string sampleData = null)

@@ -96,7 +96,9 @@ namespace Elnerex.Wildcat.RestClient.Tests
                 if (found != null)
                     return found;
             }
-            throw new TimeoutException("The form did not come");
+            throw new TimeoutException("The form did not come; open: " + Invoke(() => string.Join(", ",
+                Application.OpenForms.Cast<Form>().Select(form => form.GetType().Name + " " + form.Text + ": "
+                    + string.Join("/", form.Controls.Find("statusLabel", true).Select(c => c.Text).Concat(form.Controls.Find("itemsListView", true).Cast<ListView>().SelectMany(list => list.Items.Cast<ListViewItem>()).Select(row => row.Text)))))));
         }
     }
 
