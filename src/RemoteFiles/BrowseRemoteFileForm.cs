@@ -59,7 +59,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
         private readonly Button okButton = new Button { Name = "okButton", AutoSize = true };
         private readonly Button cancelButton = new Button { Name = "cancelButton", AutoSize = true, DialogResult = DialogResult.Cancel };
         private readonly LinkLabel signOutLinkLabel = new LinkLabel { Name = "signOutLinkLabel", AutoSize = true, Anchor = AnchorStyles.Left };
-        private readonly Label statusLabel = new Label { Name = "statusLabel", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
+        private readonly Label statusLabel = new Label { Name = "statusLabel", AutoSize = true, MaximumSize = new System.Drawing.Size(400, 0), Anchor = AnchorStyles.Left };
         private readonly LinkLabel serviceLinkLabel = new LinkLabel { Name = "serviceLinkLabel", AutoSize = true, Anchor = AnchorStyles.Right };
 
         public BrowseRemoteFileForm(IRemoteFilePlace place, string serviceName, EmjBrowseFormType type, List<string> fileExtensions,
