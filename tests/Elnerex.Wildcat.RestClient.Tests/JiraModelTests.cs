@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elnerex.Wildcat.RestClient.RemoteData;
@@ -95,6 +96,53 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
             edited.RenewId();
             Assert.NotEqual(saved.Id, edited.Id);
+        }
+
+        [Fact]
+        public void UniqueNameTakesTheFirstFreeNumber()
+        {
+            var first = JiraQuery.BuildUniqueName(Enumerable.Empty<JiraQuery>());
+            var third = string.Format(Properties.Resources.JiraQueryNameFormat, 3);
+            var queries = new[] { new JiraQuery { Name = first.ToUpperInvariant() }, new JiraQuery { Name = third } };
+
+            Assert.Equal(string.Format(Properties.Resources.JiraQueryNameFormat, 1), first);
+            Assert.Equal(string.Format(Properties.Resources.JiraQueryNameFormat, 2), JiraQuery.BuildUniqueName(queries));
+        }
+
+        // The client's settings as the host stores them: tokens with an absolute expiry, site and queries.
+        [Fact]
+        public void ClientSettingsRoundTripKeepsTokensSiteAndQueries()
+        {
+            var tokens = JiraTokens.CreateTokensFromAuthResponce(JObject.Parse(@"{ ""access_token"": ""at"", ""refresh_token"": ""rt"", ""expires_in"": 3600 }"));
+            var query = new JiraQuery { Name = "Q" };
+            var stored = new JiraClientSerializationSettings
+            {
+                Tokens = tokens,
+                Resource = new JiraResource { Id = "site-1", Url = "https://jira.example", ConnectionType = EmjRemoteConnectionType.OnPremises },
+                Queries = new List<JiraQuery> { query },
+            }.Serialize();
+
+            var read = JiraClientSerializationSettings.Deserialize(JObject.Parse(stored.ToString()));
+
+            Assert.Equal("at", read.Tokens.AccessToken);
+            Assert.Equal("rt", read.Tokens.RefreshToken);
+            Assert.True(read.Tokens.IsAccessTokenValid);
+            Assert.InRange(read.Tokens.ExpiresAt, DateTime.UtcNow.AddMinutes(59), DateTime.UtcNow.AddMinutes(61));
+            Assert.Equal(EmjRemoteConnectionType.OnPremises, read.Resource.ConnectionType);
+            Assert.Equal(query.Id, read.Queries.Single().Id);
+
+            var expired = JiraTokens.CreateTokensFromAuthResponce(JObject.Parse(@"{ ""access_token"": ""at"", ""refresh_token"": ""rt"", ""expires_in"": 0 }"));
+            Assert.False(expired.IsAccessTokenValid);
+            Assert.True(expired.HasRefreshToken);
+            Assert.False(JiraTokens.Empty.HasRefreshToken);
+
+            foreach (var empty in new[] { null, new JObject(), JObject.Parse(@"{ ""tokens"": null, ""resource"": null, ""queries"": null }") })
+            {
+                var settings = JiraClientSerializationSettings.Deserialize(empty);
+                Assert.False(settings.Tokens.IsAccessTokenValid);
+                Assert.Equal(string.Empty, settings.Resource.Id);
+                Assert.Empty(settings.Queries);
+            }
         }
 
         private const string c_fieldList = @"[
