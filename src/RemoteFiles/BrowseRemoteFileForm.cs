@@ -42,6 +42,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
         private List<Tuple<string, RemoteBase>> m_path;
         private int m_loadCount;
 
+        private readonly ToolTip toolTip = new ToolTip();
         private readonly Button upButton = new Button { Name = "upButton", Dock = DockStyle.Left, Width = 32, Image = Resources.Up };
         private readonly Label pathLabel = new Label { Name = "pathLabel", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true };
         private readonly ListView itemsListView = new ListView
@@ -86,7 +87,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             signOutLinkLabel.Text = Resources.SignOutLabel;
             serviceLinkLabel.Text = serviceUrl;
             serviceLinkLabel.Visible = !string.IsNullOrEmpty(serviceUrl);
-            new ToolTip().SetToolTip(upButton, Resources.UpTooltip);
+            toolTip.SetToolTip(upButton, Resources.UpTooltip);
 
             itemsListView.SmallImageList.Images.Add(Resources.Folder);
             itemsListView.SmallImageList.Images.Add(Resources.Document);
@@ -187,6 +188,13 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             // Ends the listing that may still run.
             m_closing.Cancel();
             base.OnFormClosed(e);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                toolTip.Dispose();
+            base.Dispose(disposing);
         }
 
         private static RemoteItem AsFolder(RemoteBase entry)
