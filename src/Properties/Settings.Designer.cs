@@ -52,5 +52,23 @@ namespace Elnerex.Wildcat.RestClient.Properties {
                 return ((string)(this["Elnerex_Wildcat_RestClient_SharePointCopy_Copy"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://auth.atlassian.com/oauth/")]
+        public string JiraCloudOAuthBaseUri {
+            get {
+                return ((string)(this["JiraCloudOAuthBaseUri"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.atlassian.com/ex/jira/")]
+        public string JiraCloudApiBaseUri {
+            get {
+                return ((string)(this["JiraCloudApiBaseUri"]));
+            }
+        }
     }
 }

@@ -111,9 +111,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
 
         internal static string RedirectUri => "http://localhost/oauth/redirect";
 
-        internal static string JiraCloudOAuthBaseUri => "https://auth.atlassian.com/oauth/";
+        internal static string JiraCloudOAuthBaseUri => Properties.Settings.Default.JiraCloudOAuthBaseUri;
 
-        internal static string JiraCloudApiBaseUri => "https://api.atlassian.com/ex/jira/";
+        internal static string JiraCloudApiBaseUri => Properties.Settings.Default.JiraCloudApiBaseUri;
 
         /// <summary>
         /// The trailing slash matters. Request paths such as "issue/10" are relative and resolve
