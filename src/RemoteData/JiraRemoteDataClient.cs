@@ -1426,7 +1426,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                             {
                                 var uriParameters = new NameValueCollection
                                 {
-                                    {"issuekey", key},
+                                    {"issueKey", key},
                                     {"startAt", startAt.ToString()},
                                     {"maxResults", pageSize.ToString()}
                                 };
@@ -1449,7 +1449,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                     else if (!string.IsNullOrEmpty(filterId))
                     {
                         // The filter branch builds no endpoint. It gathers distinct assignees,
-                        // grouped by accountId, from up to 500 issues, and the loop ends after one
+                        // grouped by accountId (key on Data Center), from up to 500 issues, and the loop ends after one
                         // pass.
                         var (issueList, names) = await SearchIssuesAsync(
                             filterId,
@@ -1460,7 +1460,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                             .Cast<JObject>()
                             .Select(j => j["fields"]["assignee"] as JObject)
                             .Where(j => j != null)
-                            .GroupBy(j => j["accountId"])
+                            .GroupBy(j => j["accountId"] ?? j["key"])
                             .Select(g => g.FirstOrDefault())
                             .ToList();
 
