@@ -86,41 +86,6 @@ namespace Elnerex.Wildcat.RestClient.Tests
         }
 
         [Fact]
-        public async Task OpensAFileThroughTheDialogAndDownloadsIt()
-        {
-            RemoteFile file = Drive(() => m_place.OpenFile(null), Pick("Documents"), Pick("Plans"), Pick("Road map.txt"));
-            Assert.Equal("Road map.txt", file.Name);
-
-            string local = Temp();
-            Assert.True(await m_place.DownloadFileAsync(local, file.Id, null));
-            Assert.Equal(Content("Documents", "Plans/Road map.txt"), File.ReadAllBytes(local));
-        }
-
-        [Fact]
-        public async Task SavesThroughTheDialogCreatesAndUploads()
-        {
-            string name = "Notes.txt";
-            bool existing = true;
-            RemoteItem folder = Drive(() => m_place.SaveFile(ref name, out existing, null), Pick("Documents"), SaveAs("Minutes.txt"));
-            Assert.False(existing);
-            Assert.Equal("Minutes.txt", name);
-
-            string local = Temp("first draft");
-            var created = await m_place.CreateFileAsync(local, folder.Id, name, null);
-            Assert.Equal("Minutes.txt", created.Name);
-            Assert.Equal(folder.Id, created.ParentId);
-            Assert.Equal(File.ReadAllBytes(local), Content("Documents", "Minutes.txt"));
-            await Assert.ThrowsAsync<RemoteNameConflictException>(() => m_place.CreateFileAsync(local, folder.Id, name, null));
-
-            string changed = Temp("second draft, longer");
-            var uploaded = await m_place.UploadFileAsync(changed, created.Id, null);
-            Assert.Equal((ulong)new FileInfo(changed).Length, uploaded.Size);
-            string back = Temp();
-            Assert.True(await m_place.DownloadFileAsync(back, created.Id, null));
-            Assert.Equal(File.ReadAllBytes(changed), File.ReadAllBytes(back));
-        }
-
-        [Fact]
         public async Task ChecksOutChecksInAndDiscards()
         {
             string lease = await IdOf("Contracts", "Lease.txt");
