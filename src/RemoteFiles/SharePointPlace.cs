@@ -23,7 +23,6 @@ using System.Linq;
 using Microsoft.Identity.Client;
 using System.Xml.XPath;
 using System.Xml;
-using Elnerex.UI.Controls.EmjButtons;
 
 namespace Elnerex.Wildcat.RestClient.RemoteFiles
 {
@@ -1596,7 +1595,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                     // The cached checkout value is set to "id;name", the format
                     // TrimUserIdFromAttribute and TrimUserNameFromAttribute split.
                     ColumnData data = new ColumnData(this.CurrentUser.Id + ";" + this.CurrentUser.Name, null);
-                    file.KeyValuePairs[cCheckoutUserKey] = data;
+                    file.KeyValuePairs[cCheckoutUserIdKey] = data;
                 }
             }
 
