@@ -32,7 +32,7 @@ namespace ExampleHost
         public bool IsOfflineGoldEdition => false;
 
         public Task<CloudProductLicense> GetCloudProductLicenseAsync(string product)
-            => Task.FromResult(new CloudProductLicense());
+            => Task.FromResult(new CloudProductLicense { IsEligible = false });
 
         public void ShowUpgradeLicense(string purchaseUrl) => Console.WriteLine($"Licence upgrade: {purchaseUrl}");
         #endregion
