@@ -1,0 +1,128 @@
+// Example host: the start. It does the host's part (Host.cs), creates the library's real classes and runs one job
+// per command line, printing the result as JSON. Settings and token caches are kept in files of the current folder.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Elnerex.Wildcat.RestClient.RemoteData;
+using Elnerex.Wildcat.RestClient.RemoteFiles;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ExampleHost
+{
+    static class Program
+    {
+        const string JiraSettingsFile = "jira-settings.json";
+        const string DriveTokenCacheFile = "gdrive-token-cache.json";
+        const string Usage = @"ExampleHost jira types
+ExampleHost jira connect cloud | jira connect datacenter <site address>
+ExampleHost jira add-query <query.json> | edit-query <query.json> | refresh-query <query.json> | users <query.json>
+ExampleHost jira refresh-item <item id> <query.json> | edit-item <item.json> | icon <url> <local path> | logout
+ExampleHost gdrive <place command>
+ExampleHost sharepoint <site address> <place command> | sharepoint <site address> issite <address>
+Place commands: signin | signout | open <local path> | save <local path> | list [folder id]
+  | info file|folder <id> | mkdir <parent id> <name> | rename file|folder <id> <new name> <old name>
+  | delete file|folder <id> <name> | permissions <id> | checkout <id> | checkin <id> [comment] | discard <id>";
+
+        static readonly Host s_host = new Host();
+
+        class UsageException : Exception { }
+
+        [STAThread]
+        static int Main(string[] args)
+        {
+            try
+            {
+                object result;
+                switch (Arg(args, 0))
+                {
+                    case "sharepoint": result = Files(new SharePointPlace(Arg(args, 1), false), Arg(args, 2), args.Skip(3).ToArray()); break;
+                    default: throw new UsageException();
+                }
+                Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented,
+                    new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore, NullValueHandling = NullValueHandling.Ignore }));
+                return 0;
+            }
+            catch (UsageException)
+            {
+                Console.WriteLine(Usage);
+                return 2;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+                return 1;
+            }
+        }
+
+        static string Arg(string[] args, int index) => index < args.Length ? args[index] : throw new UsageException();
+
+        /// <summary>
+        /// Waits as a host's UI thread does, pumping messages, so continuations posted back to this thread run.
+        /// </summary>
+        static T Wait<T>(Task<T> task)
+        {
+            while (!task.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return task.GetAwaiter().GetResult();
+        }
+
+#pragma warning disable CS0612 // GetFolderItemsAsync is the listing every place offers
+        static object Files(IRemoteFilePlace place, string command, string[] args)
+        {
+            var all = RemoteItem.EmjFields.All;
+            var isFolder = args.FirstOrDefault() == "folder";
+            switch (command)
+            {
+                case "signin":
+                    return place.Login(s_host) ? place.CurrentUser : (object)"not signed in";
+                case "signout":
+                    place.Logout(s_host);
+                    return "signed out";
+                case "open":
+                    var file = place.OpenFile(s_host);
+                    if (string.IsNullOrEmpty(file?.Id)) return "cancelled";
+                    return new { File = file, Downloaded = Wait(place.DownloadFileAsync(Arg(args, 0), file.Id, s_host)) };
+                case "save":
+                    var name = Path.GetFileName(Arg(args, 0));
+                    var target = place.SaveFile(ref name, out var existing, s_host);
+                    if (string.IsNullOrEmpty(target?.Id)) return "cancelled";
+                    return existing ? Wait(place.UploadFileAsync(args[0], target.Id, s_host))
+                        : Wait(place.CreateFileAsync(args[0], target.Id, name, s_host));
+                case "list":
+                    return Wait(place.GetFolderItemsAsync(args.FirstOrDefault() ?? "0", all, s_host));
+                case "info":
+                    return isFolder ? Wait(place.GetFolderInfoAsync(Arg(args, 1), all, s_host))
+                        : (object)Wait(place.GetFileInfoAsync(Arg(args, 1), all, s_host));
+                case "mkdir":
+                    return Wait(place.CreateFolderAsync(Arg(args, 1), Arg(args, 0), s_host));
+                case "rename":
+                    return Wait(isFolder ? place.RenameFolderAsync(Arg(args, 1), Arg(args, 2), Arg(args, 3), s_host)
+                        : place.RenameFileAsync(Arg(args, 1), Arg(args, 2), Arg(args, 3), s_host));
+                case "delete":
+                    return Wait(isFolder ? place.DeleteFolderAsync(Arg(args, 1), Arg(args, 2), s_host)
+                        : place.DeleteFileAsync(Arg(args, 1), Arg(args, 2), s_host));
+                case "permissions":
+                    place.ManagePermissions(Arg(args, 0), s_host);
+                    return "shown";
+                case "checkout":
+                    return Wait(place.CheckOutFileAsync(Arg(args, 0), s_host));
+                case "checkin":
+                    return Wait(place.CheckInFileAsync(Arg(args, 0), args.Length > 1 ? args[1] : "", s_host));
+                case "discard":
+                    return Wait(place.DiscardCheckOutAsync(Arg(args, 0), s_host));
+                case "issite" when place is ISharePointRemoteFilePlace sharePoint:
+                    return sharePoint.IsSiteAddress(Arg(args, 0), false);
+                default:
+                    throw new UsageException();
+            }
+        }
+#pragma warning restore CS0612
+    }
+}
