@@ -48,6 +48,13 @@ namespace Elnerex.Wildcat.RestClient.Tests
                     Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A }, header);
                 }
             }
+
+            // The default site image is read from the dictionary at this pack address.
+            var bamlResources = new System.Resources.ResourceManager("Elnerex.Wildcat.RestClient.g", typeof(JiraRemoteDataClient).Assembly);
+            using (var dictionary = bamlResources.GetStream("restclient/remote%20data/jira/ui/jiraimagesdictionary.baml"))
+            {
+                Assert.NotNull(dictionary);
+            }
         }
 
         [Fact]
