@@ -86,6 +86,41 @@ namespace Elnerex.Wildcat.RestClient.Tests
         }
 
         [Fact]
+        public async Task OpensAFileThroughTheDialogAndDownloadsIt()
+        {
+            RemoteFile file = Drive(() => m_place.OpenFile(null), Pick("Documents"), Pick("Plans"), Pick("Road map.txt"));
+            Assert.Equal("Road map.txt", file.Name);
+
+            string local = Temp();
+            Assert.True(await m_place.DownloadFileAsync(local, file.Id, null));
+            Assert.Equal(Content("Documents", "Plans/Road map.txt"), File.ReadAllBytes(local));
+        }
+
+        [Fact]
+        public async Task SavesThroughTheDialogCreatesAndUploads()
+        {
+            string name = "Notes.txt";
+            bool existing = true;
+            RemoteItem folder = Drive(() => m_place.SaveFile(ref name, out existing, null), Pick("Documents"), SaveAs("Minutes.txt"));
+            Assert.False(existing);
+            Assert.Equal("Minutes.txt", name);
+
+            string local = Temp("first draft");
+            var created = await m_place.CreateFileAsync(local, folder.Id, name, null);
+            Assert.Equal("Minutes.txt", created.Name);
+            Assert.Equal(folder.Id, created.ParentId);
+            Assert.Equal(File.ReadAllBytes(local), Content("Documents", "Minutes.txt"));
+            await Assert.ThrowsAsync<RemoteNameConflictException>(() => m_place.CreateFileAsync(local, folder.Id, name, null));
+
+            string changed = Temp("second draft, longer");
+            var uploaded = await m_place.UploadFileAsync(changed, created.Id, null);
+            Assert.Equal((ulong)new FileInfo(changed).Length, uploaded.Size);
+            string back = Temp();
+            Assert.True(await m_place.DownloadFileAsync(back, created.Id, null));
+            Assert.Equal(File.ReadAllBytes(changed), File.ReadAllBytes(back));
+        }
+
+        [Fact]
         public async Task ChecksOutChecksInAndDiscards()
         {
             string lease = await IdOf("Contracts", "Lease.txt");
@@ -206,15 +241,16 @@ namespace Elnerex.Wildcat.RestClient.Tests
             return path;
         }
 
-        // Runs open on this thread, as the host's UI thread with its Windows Forms context, while a timer takes the steps, one
-        // at a time, on the forms it opens; a step returns false until its form is ready. Forms still open after a minute are
-        // closed so that a test fails instead of hanging.
+        // Runs open on this thread, as the host's UI thread with a context that posts to it, while a timer takes the steps,
+        // one at a time, on the forms it opens; a step returns false until its form is ready. Forms still open after a minute
+        // are closed so that a test fails instead of hanging.
         static T Drive<T>(Func<T> open, params Func<Form, bool>[] steps)
         {
             int step = 0;
             var started = DateTime.UtcNow;
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new UiContext());
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             try
             {
@@ -257,6 +293,21 @@ namespace Elnerex.Wildcat.RestClient.Tests
         {
             var list = form is BrowseRemoteFileForm ? (ListView)form.Controls.Find("itemsListView", true)[0] : null;
             return list != null && list.Enabled && act(list);
+        }
+
+        // Posts to the thread that made it. (Mono's Windows Forms context posts to the first thread that ever made one; the
+        // control is kept, so that a late post to a thread that has moved on waits instead of failing.)
+        sealed class UiContext : SynchronizationContext
+        {
+            readonly Control m_control = new Control();
+
+            public UiContext() => m_control.CreateControl();
+
+            public override void Post(SendOrPostCallback d, object state) => m_control.BeginInvoke(d, state);
+
+            public override void Send(SendOrPostCallback d, object state) => m_control.Invoke(d, state);
+
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         // Closes a message box, returning its text (null for other forms).
