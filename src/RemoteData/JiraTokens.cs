@@ -25,7 +25,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         /// <summary>
         /// An access token that is present and not yet expired.
         /// </summary>
-        public bool IsAccessTokenValid => !string.IsNullOrEmpty(AccessToken) && DateTime.UtcNow < ExpiresAt;
+        public bool IsAccessTokenValid => !string.IsNullOrEmpty(AccessToken) && DateTime.UtcNow < ExpiresAt.ToUniversalTime();
 
         [IgnoreDataMember]
         public static JiraTokens Empty => new JiraTokens();

@@ -14,7 +14,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
 
         public RelayCommand(Action<object> execute, Func<object, bool> canExecute = null)
         {
-            m_execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            m_execute = execute;
             m_canExecute = canExecute;
         }
 
