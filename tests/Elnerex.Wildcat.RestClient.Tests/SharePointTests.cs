@@ -218,6 +218,17 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal("Ann Lee", m_place.CurrentUser.Name);
         }
 
+        [Fact]
+        public void ErrorInfoWordsCodesAndKeepsTheServersTexts()
+        {
+            var exists = m_place.GetErrorInfo(SharePointService.NameExistsCode);
+            Assert.Equal(Resources.ErrorNameAlreadyExists, exists.Description);
+            Assert.Equal(EmjErrorType.StandardError, exists.Type);
+            Assert.Equal(EmjErrorType.RateLimitError, m_place.GetErrorInfo("429").Type);
+            Assert.Equal(EmjErrorType.TemporaryError, m_place.GetErrorInfo(System.Net.HttpStatusCode.ServiceUnavailable).Type);
+            Assert.Equal("The file is checked out.", m_place.GetErrorInfo("The file is checked out.").Description);
+        }
+
         SharePointService.ItemData Item(string list, string path) => m_site.Service.FindItem("team", list, path);
 
         byte[] Content(string list, string path) =>
