@@ -39,6 +39,7 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
                 object result;
                 switch (Arg(args, 0))
                 {
+                    case "jira": result = Jira(args); break;
                     case "sharepoint": result = Files(new SharePointPlace(Arg(args, 1), false), Arg(args, 2), args.Skip(3).ToArray()); break;
                     default: throw new UsageException();
                 }
@@ -71,6 +72,65 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
                 Thread.Sleep(10);
             }
             return task.GetAwaiter().GetResult();
+        }
+
+        static JObject Read(string path) => JObject.Parse(File.ReadAllText(path));
+
+        static JObject Keep(string path, JObject query)
+        {
+            if (query != null) File.WriteAllText(path, query.ToString());
+            return query;
+        }
+
+        static object Jira(string[] args)
+        {
+            var types = RemoteDataSourceTypesRegistry.Instance.ClientTypes.Values;
+            var command = Arg(args, 1);
+            if (command == "types")
+            {
+                return types.Select(t => new
+                {
+                    t.TypeUri, t.Name, ClientType = t.ClientType.FullName, t.QueryUri, t.ItemUri, t.RelationshipUri,
+                    Commands = new[] { EmjRemoteDataCommand.AddCloudConnection, EmjRemoteDataCommand.AddOnPremisesConnection }
+                        .Select(t.GetCommandName),
+                    Feedback = new[] { EmjRemoteConnectionType.Cloud, EmjRemoteConnectionType.OnPremises }.Select(t.GetFeedbackName)
+                });
+            }
+
+            // The host makes a client of the source type's ClientType, from a new site or from the settings it kept.
+            object site = command != "connect"
+                ? Read(JiraSettingsFile)
+                : new RemoteDataSiteInformation
+                {
+                    ConnectionType = Arg(args, 2) == "cloud" ? EmjRemoteConnectionType.Cloud : EmjRemoteConnectionType.OnPremises,
+                    SiteUri = args.Length > 3 ? new Uri(args[3]) : null
+                };
+            var client = (IRemoteDataClient)Activator.CreateInstance(types.First(t => t.Name == "Jira").ClientType, site);
+            client.Host = s_host;
+            s_host.ClientList.Add(client);
+            try
+            {
+                object result;
+                switch (command)
+                {
+                    case "connect": result = client.ShowLoginUi(); break;
+                    case "add-query": result = Keep(Arg(args, 2), client.AddQuery()); break;
+                    case "edit-query": result = Keep(Arg(args, 2), client.EditQuery(Read(Arg(args, 2)))); break;
+                    case "refresh-query": result = Wait(client.RefreshQueryAsync(Read(Arg(args, 2)))); break;
+                    case "refresh-item": result = Wait(client.RefreshItemAsync(Arg(args, 2), Read(Arg(args, 3)))); break;
+                    case "edit-item": result = Wait(client.EditItemAsync(Read(Arg(args, 2)))); break;
+                    case "users": result = Wait(client.GetUsersAsync(Read(Arg(args, 2)))); break;
+                    case "icon": result = Wait(client.DownloadIconAsync(Arg(args, 2), Arg(args, 3))); break;
+                    case "logout": client.Logout(); result = null; break;
+                    default: throw new UsageException();
+                }
+                return new { client.Id, client.Name, client.AccountName, client.IsLoggedIn, Result = result };
+            }
+            finally
+            {
+                // The host keeps the client's settings after every job, for the next run.
+                File.WriteAllText(JiraSettingsFile, client.Settings.ToString());
+            }
         }
 
 #pragma warning disable CS0612 // GetFolderItemsAsync is the listing every place offers
