@@ -146,9 +146,10 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
                     place.Logout(s_host);
                     return "signed out";
                 case "open":
+                    var path = Arg(args, 0);
                     var file = place.OpenFile(s_host);
                     if (string.IsNullOrEmpty(file?.Id)) return "cancelled";
-                    return new { File = file, Downloaded = Wait(place.DownloadFileAsync(Arg(args, 0), file.Id, s_host)) };
+                    return new { File = file, Downloaded = Wait(place.DownloadFileAsync(path, file.Id, s_host)) };
                 case "save":
                     var name = Path.GetFileName(Arg(args, 0));
                     var target = place.SaveFile(ref name, out var existing, s_host);
