@@ -1449,8 +1449,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                     else if (!string.IsNullOrEmpty(filterId))
                     {
                         // The filter branch builds no endpoint. It gathers distinct assignees,
-                        // grouped by accountId (key on Data Center), from up to 500 issues, and the loop ends after one
-                        // pass.
+                        // grouped by accountId (key on Data Center), from up to 500 issues, and the loop ends
+                        // after one pass.
                         var (issueList, names) = await SearchIssuesAsync(
                             filterId,
                             new[] { "assignee" }
