@@ -73,8 +73,15 @@ namespace Elnerex.Wildcat.RestClient.Tests
         public void Dispose() => Server.Dispose();
     }
 
+    // The client keeps the context of the thread it was last called on for all its posts: its tests run alone.
+    [CollectionDefinition(nameof(JiraJobsTests), DisableParallelization = true)]
+    public class JiraJobsCollection
+    {
+    }
+
     // The Jira jobs through JiraRemoteDataClient against the stand-in, from behind the licence check: the jobs that pass it
     // name WPF types and can't run under Mono, so their steps are called as internal members, the private ones by reflection.
+    [Collection(nameof(JiraJobsTests))]
     public class JiraJobsTests : IClassFixture<JiraStandInFixture>
     {
         private readonly JiraStandInFixture m_jira;
@@ -107,9 +114,25 @@ namespace Elnerex.Wildcat.RestClient.Tests
         {
             private readonly BlockingCollection<(SendOrPostCallback, object)> m_queue = new BlockingCollection<(SendOrPostCallback, object)>();
 
-            public override void Post(SendOrPostCallback callback, object state) => m_queue.Add((callback, state));
+            // Once the test is over, what is still posted runs on the thread pool.
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                lock (m_queue)
+                {
+                    if (!m_queue.IsAddingCompleted)
+                    {
+                        m_queue.Add((callback, state));
+                        return;
+                    }
+                }
+                base.Post(callback, state);
+            }
 
-            public void Complete() => m_queue.CompleteAdding();
+            public void Complete()
+            {
+                lock (m_queue)
+                    m_queue.CompleteAdding();
+            }
 
             public void Run()
             {
