@@ -55,6 +55,24 @@ namespace Elnerex.Wildcat.RestClient.Properties {
 
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://auth.atlassian.com/oauth/")]
+        public string JiraCloudOAuthBaseUri {
+            get {
+                return ((string)(this["JiraCloudOAuthBaseUri"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.atlassian.com/ex/jira/")]
+        public string JiraCloudApiBaseUri {
+            get {
+                return ((string)(this["JiraCloudApiBaseUri"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://www.googleapis.com/drive/v3/")]
         public string GoogleDriveApiBase {
             get {

@@ -14,6 +14,15 @@ using Google.Apis.Util.Store;
 using StandInServers;
 using Xunit;
 
+namespace System.Runtime.CompilerServices
+{
+    // Declared here for net48; the compiler runs the method it marks when the assembly loads.
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 namespace Elnerex.Wildcat.RestClient.Tests
 {
     /// <summary>
@@ -35,32 +44,41 @@ namespace Elnerex.Wildcat.RestClient.Tests
     }
 
     /// <summary>
-    /// The one thread that runs Windows Forms in the test run. Under Mono every form's awaits
-    /// come back to the first thread that made a WindowsFormsSynchronizationContext, so all forms
-    /// are shown from here; Run posts work to it, Invoke runs a probe on it and waits.
+    /// The one thread that runs Windows Forms in the test run. Under Mono every form's awaits come
+    /// back to the first thread that made a WindowsFormsSynchronizationContext, so this thread is
+    /// started when the test assembly loads and shows all forms; Run posts work to it, Invoke runs
+    /// a probe on it and waits.
     /// </summary>
     internal static class WinFormsThread
     {
-        private static readonly Lazy<SynchronizationContext> s_context = new Lazy<SynchronizationContext>(() =>
+        private static readonly TaskCompletionSource<SynchronizationContext> s_context = new TaskCompletionSource<SynchronizationContext>();
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start()
         {
-            SynchronizationContext context = null;
-            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                context = new WindowsFormsSynchronizationContext();
-                ready.Set();
+                try
+                {
+                    s_context.SetResult(new WindowsFormsSynchronizationContext());
+                }
+                catch (Exception e)
+                {
+                    s_context.SetException(e);
+                    return;
+                }
                 Application.Run();
             }) { IsBackground = true, Name = "WinForms" };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
-            return context;
-        });
+        }
+
+        private static SynchronizationContext Context => s_context.Task.Result;
 
         public static Task<T> Run<T>(Func<Task<T>> work)
         {
             var done = new TaskCompletionSource<T>();
-            s_context.Value.Post(async _ =>
+            Context.Post(async _ =>
             {
                 try
                 {
@@ -79,11 +97,11 @@ namespace Elnerex.Wildcat.RestClient.Tests
         public static T Invoke<T>(Func<T> probe)
         {
             T result = default;
-            s_context.Value.Send(_ => result = probe(), null);
+            Context.Send(_ => result = probe(), null);
             return result;
         }
 
-        public static void Post(Action action) => s_context.Value.Post(_ => action(), null);
+        public static void Post(Action action) => Context.Post(_ => action(), null);
 
         /// <summary>
         /// Waits until probe, run on the forms thread, gives something other than null.
@@ -102,6 +120,13 @@ namespace Elnerex.Wildcat.RestClient.Tests
         }
     }
 
+    // Forms of other tests would take the input of these ones: they run alone.
+    [CollectionDefinition(nameof(GoogleDriveTests), DisableParallelization = true)]
+    public class GoogleDriveCollection
+    {
+    }
+
+    [Collection(nameof(GoogleDriveTests))]
     public class GoogleDriveTests : IClassFixture<DriveStandInFixture>
     {
         private const string SampleRefreshToken = "sample-refresh-token";
