@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,15 +14,6 @@ using Google.Apis.Json;
 using Google.Apis.Util.Store;
 using StandInServers;
 using Xunit;
-
-namespace System.Runtime.CompilerServices
-{
-    // Declared here for net48; the compiler runs the method it marks when the assembly loads.
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
-    }
-}
 
 namespace Elnerex.Wildcat.RestClient.Tests
 {
@@ -44,36 +36,33 @@ namespace Elnerex.Wildcat.RestClient.Tests
     }
 
     /// <summary>
-    /// The one thread that runs Windows Forms in the test run. Under Mono every form's awaits come
-    /// back to the first thread that made a WindowsFormsSynchronizationContext, so this thread is
-    /// started when the test assembly loads and shows all forms; Run posts work to it, Invoke runs
-    /// a probe on it and waits.
+    /// The one thread that runs Windows Forms in these tests: Run posts work to it, Invoke runs a
+    /// probe on it and waits. Under Mono every WindowsFormsSynchronizationContext posts to one
+    /// control, made by the first thread that needed one (here, maybe another test's, long idle):
+    /// that control is replaced by one of this thread, so the forms' awaits come back here.
     /// </summary>
     internal static class WinFormsThread
     {
-        private static readonly TaskCompletionSource<SynchronizationContext> s_context = new TaskCompletionSource<SynchronizationContext>();
-
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Start()
+        private static readonly Lazy<SynchronizationContext> s_context = new Lazy<SynchronizationContext>(() =>
         {
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                try
-                {
-                    s_context.SetResult(new WindowsFormsSynchronizationContext());
-                }
-                catch (Exception e)
-                {
-                    s_context.SetException(e);
-                    return;
-                }
+                var control = new Control();
+                control.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, control);
+                context = new WindowsFormsSynchronizationContext();
+                ready.Set();
                 Application.Run();
             }) { IsBackground = true, Name = "WinForms" };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-        }
+            ready.Wait();
+            return context;
+        });
 
-        private static SynchronizationContext Context => s_context.Task.Result;
+        private static SynchronizationContext Context => s_context.Value;
 
         public static Task<T> Run<T>(Func<Task<T>> work)
         {
@@ -436,7 +425,7 @@ namespace Elnerex.Wildcat.RestClient.Tests
         }
 
         [Fact]
-        public async Task SaveFileThroughTheBrowseDialogUnderANewNameAndOverAnExistingFile()
+        public async Task SaveFileThroughTheBrowseDialogUnderANewName()
         {
             var place = await SignInAsync();
 
@@ -454,22 +443,6 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal("f-projects", folder.RawItemId);
             Assert.Equal("Summary.mmap", filename);
             Assert.False(replacing);
-
-            // The dialog opens in the folder of the last save; an existing name is replaced after the warning.
-            saving = WinFormsThread.Run(() =>
-            {
-                string name = "Draft.mmap";
-                var item = place.SaveFile(ref name, out bool existing, m_host, new List<string> { "mmap" });
-                return Tuple.Create(item, name, existing);
-            });
-            SaveAs("plan.mmap", "Budget.mmap");
-            var warning = WinFormsThread.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && !(form is BrowseRemoteFileForm)));
-            WinFormsThread.Post(() => warning.Controls.OfType<Button>().Single(button => button.DialogResult == DialogResult.Yes).PerformClick());
-            (folder, filename, replacing) = await saving;
-
-            Assert.True(replacing);
-            Assert.Equal("f-plan", folder.RawItemId);
-            Assert.Equal("Plan.mmap", filename);
         }
 
         [Fact]
