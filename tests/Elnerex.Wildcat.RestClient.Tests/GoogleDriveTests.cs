@@ -66,7 +66,8 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
         public static Task<T> Run<T>(Func<Task<T>> work)
         {
-            var done = new TaskCompletionSource<T>();
+            // The test goes on off this thread, even where it awaits with no context of its own.
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             Context.Post(async _ =>
             {
                 try
@@ -395,7 +396,11 @@ namespace Elnerex.Wildcat.RestClient.Tests
             });
         }
 
-        private static void SaveAs(string filename, string shownItem)
+        /// <summary>
+        /// Types filename in the Save dialog once it lists shownItem and presses OK. A warning that
+        /// comes then is answered Yes by a timer: its ticks still come in the warning's own loop.
+        /// </summary>
+        private static void SaveAs(string filename, string shownItem, bool answerWarning = false)
         {
             var form = WinFormsThread.WaitFor(() =>
             {
@@ -404,6 +409,22 @@ namespace Elnerex.Wildcat.RestClient.Tests
             });
             WinFormsThread.Post(() =>
             {
+                if (answerWarning)
+                {
+                    var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                    answer.Tick += (sender, e) =>
+                    {
+                        // Yes is the warning's first and default button.
+                        var yes = Application.OpenForms.Cast<Form>().Where(warning => warning.Modal && !(warning is BrowseRemoteFileForm))
+                            .Select(warning => warning.AcceptButton).FirstOrDefault();
+                        if (yes != null || form.IsDisposed)
+                        {
+                            answer.Dispose();
+                            yes?.PerformClick();
+                        }
+                    };
+                    answer.Start();
+                }
                 Find<TextBox>(form, "filenameTextBox").Text = filename;
                 Find<Button>(form, "okButton").PerformClick();
             });
@@ -424,17 +445,22 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal("f-plan", file.RawItemId);
         }
 
-        [Fact]
-        public async Task SaveFileThroughTheBrowseDialogUnderANewName()
+        private Task<Tuple<RemoteItem, string, bool>> SaveFileAsync(GoogleDrivePlace place)
         {
-            var place = await SignInAsync();
-
-            var saving = WinFormsThread.Run(() =>
+            return WinFormsThread.Run(() =>
             {
                 string name = "Draft.mmap";
                 var item = place.SaveFile(ref name, out bool existing, m_host, new List<string> { "mmap" });
                 return Tuple.Create(item, name, existing);
             });
+        }
+
+        [Fact]
+        public async Task SaveFileThroughTheBrowseDialogUnderANewNameAndOverAnExistingFile()
+        {
+            var place = await SignInAsync();
+
+            var saving = SaveFileAsync(place);
             Choose("My Drive");
             Choose("Projects");
             SaveAs("Summary.mmap", "Plan.mmap");
@@ -443,6 +469,15 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal("f-projects", folder.RawItemId);
             Assert.Equal("Summary.mmap", filename);
             Assert.False(replacing);
+
+            // The dialog opens in the folder of the last save; an existing name is replaced after the warning.
+            saving = SaveFileAsync(place);
+            SaveAs("plan.mmap", "Budget.mmap", true);
+            (folder, filename, replacing) = await saving;
+
+            Assert.True(replacing);
+            Assert.Equal("f-plan", folder.RawItemId);
+            Assert.Equal("Plan.mmap", filename);
         }
 
         [Fact]
