@@ -40,6 +40,7 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
                 switch (Arg(args, 0))
                 {
                     case "jira": result = Jira(args); break;
+                    case "gdrive": result = Drive(args); break;
                     case "sharepoint": result = Files(new SharePointPlace(Arg(args, 1), false), Arg(args, 2), args.Skip(3).ToArray()); break;
                     default: throw new UsageException();
                 }
@@ -130,6 +131,19 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
             {
                 // The host keeps the client's settings after every job, for the next run.
                 File.WriteAllText(JiraSettingsFile, client.Settings.ToString());
+            }
+        }
+
+        static object Drive(string[] args)
+        {
+            var place = new GoogleDrivePlace(File.Exists(DriveTokenCacheFile) ? File.ReadAllText(DriveTokenCacheFile) : string.Empty);
+            try
+            {
+                return Files(place, Arg(args, 1), args.Skip(2).ToArray());
+            }
+            finally
+            {
+                File.WriteAllText(DriveTokenCacheFile, place.TokenCache);
             }
         }
 
