@@ -1,5 +1,5 @@
 // Example host: the start. It does the host's part (Host.cs), creates the library's real classes and runs one job
-// per command line, printing the result as JSON. Settings and token caches are kept in files of the current folder.
+// per command line, printing the result as JSON. Settings and token caches are kept in files beside the program.
 using System;
 using System.IO;
 using System.Linq;
@@ -15,8 +15,8 @@ namespace ExampleHost
 {
     static class Program
     {
-        const string JiraSettingsFile = "jira-settings.json";
-        const string DriveTokenCacheFile = "gdrive-token-cache.json";
+        static readonly string JiraSettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-settings.json");
+        static readonly string DriveTokenCacheFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gdrive-token-cache.json");
         const string Usage = @"ExampleHost jira types
 ExampleHost jira connect cloud | jira connect datacenter <site address>
 ExampleHost jira add-query <query.json> | edit-query <query.json> | refresh-query <query.json> | users <query.json>
