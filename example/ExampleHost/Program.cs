@@ -1,5 +1,5 @@
 // Example host: the start. It does the host's part (Host.cs), creates the library's real classes and runs one job
-// per command line, printing the result as JSON. Settings and token caches are kept in files of the current folder.
+// per command line, printing the result as JSON. Settings and token caches are kept in files beside the program.
 using System;
 using System.IO;
 using System.Linq;
@@ -15,8 +15,8 @@ namespace ExampleHost
 {
     static class Program
     {
-        const string JiraSettingsFile = "jira-settings.json";
-        const string DriveTokenCacheFile = "gdrive-token-cache.json";
+        static readonly string JiraSettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-settings.json");
+        static readonly string DriveTokenCacheFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gdrive-token-cache.json");
         const string Usage = @"ExampleHost jira types
 ExampleHost jira connect cloud | jira connect datacenter <site address>
 ExampleHost jira add-query <query.json> | edit-query <query.json> | refresh-query <query.json> | users <query.json>
@@ -40,6 +40,7 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
                 switch (Arg(args, 0))
                 {
                     case "jira": result = Jira(args); break;
+                    case "gdrive": result = Drive(args); break;
                     case "sharepoint": result = Files(new SharePointPlace(Arg(args, 1), false), Arg(args, 2), args.Skip(3).ToArray()); break;
                     default: throw new UsageException();
                 }
@@ -130,6 +131,19 @@ Place commands: signin | signout | open <local path> | save <local path> | list 
             {
                 // The host keeps the client's settings after every job, for the next run.
                 File.WriteAllText(JiraSettingsFile, client.Settings.ToString());
+            }
+        }
+
+        static object Drive(string[] args)
+        {
+            var place = new GoogleDrivePlace(File.Exists(DriveTokenCacheFile) ? File.ReadAllText(DriveTokenCacheFile) : string.Empty);
+            try
+            {
+                return Files(place, Arg(args, 1), args.Skip(2).ToArray());
+            }
+            finally
+            {
+                File.WriteAllText(DriveTokenCacheFile, place.TokenCache);
             }
         }
 
