@@ -64,7 +64,7 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
         private static SynchronizationContext Context => s_context.Value;
 
-        public static Task<T> Run<T>(Func<Task<T>> work)
+        public static async Task<T> Run<T>(Func<Task<T>> work)
         {
             // The test goes on off this thread, even where it awaits with no context of its own.
             var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -79,7 +79,10 @@ namespace Elnerex.Wildcat.RestClient.Tests
                     done.SetException(e);
                 }
             }, null);
-            return done.Task;
+            // A test fails, rather than hangs, when the work does not end.
+            if (await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(1))) != done.Task)
+                throw new TimeoutException("The work on the forms thread did not end");
+            return await done.Task;
         }
 
         public static Task<T> Run<T>(Func<T> work) => Run(() => Task.FromResult(work()));
