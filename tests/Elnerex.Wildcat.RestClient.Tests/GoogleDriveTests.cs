@@ -53,6 +53,8 @@ namespace Elnerex.Wildcat.RestClient.Tests
                 control.CreateControl();
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, control);
                 context = new WindowsFormsSynchronizationContext();
+                // Another test may have turned AutoInstall off: the forms' awaits come back here all the same.
+                SynchronizationContext.SetSynchronizationContext(context);
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true, Name = "WinForms" };
