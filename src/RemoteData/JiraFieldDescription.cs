@@ -128,7 +128,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             {
                 { JiraApi.Summary, (new[] { TopicField.Text, TopicField.PropertyText, TopicField.Notes }, 1, 0) },
                 { JiraApi.IssueKey, (new[] { TopicField.Hyperlink, TopicField.PropertyText, TopicField.Text, TopicField.Tag }, 2, 0) },
-                { JiraApi.Description, (new[] { TopicField.Notes, TopicField.Text, TopicField.PropertyText }, 3, 0) },
+                { JiraApi.Description, (new[] { TopicField.Notes }, 3, 0) },
                 { JiraApi.Priority, (new[] { TopicField.Priority }, 4, 2) },
                 { JiraApi.Assignee, (new[] { TopicField.Resource, TopicField.Tag, TopicField.PropertyText, TopicField.Text }, 5, 3) },
                 { JiraApi.Status, (new[] { TopicField.Tag, TopicField.Icon, TopicField.PropertyText, TopicField.Text }, 6, 1) },

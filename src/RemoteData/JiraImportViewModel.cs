@@ -666,6 +666,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData {
 
     private void OnFieldMappingPropertyChanged(object? sender, PropertyChangedEventArgs e) {
       switch (e.PropertyName) {
+        case nameof(JiraQueryFieldMappingViewModel.IsMapped):
         case nameof(JiraQueryFieldMappingViewModel.TopicField):
           NotifyPropertyChanged(new string[] {
             nameof(HasSelectedFieldMappings),

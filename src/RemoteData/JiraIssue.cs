@@ -65,7 +65,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             }
             var values = field.Value as JArray ?? (IEnumerable<JToken>)new[] { field.Value };
             return values
-                .Select(v => v is JObject o ? JiraIssueUtilities.Text(o[JiraApi.Name] ?? o[JiraApi.DisplayName] ?? o[JiraApi.Value]) : JiraIssueUtilities.Text(v))
+                .Select(v => v is JObject o ? JiraIssueUtilities.Text(o[JiraApi.DisplayName] ?? o[JiraApi.Name] ?? o[JiraApi.Value]) : JiraIssueUtilities.Text(v))
                 .Where(v => v != null)
                 .ToList();
         }

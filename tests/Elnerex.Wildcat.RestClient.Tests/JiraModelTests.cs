@@ -177,7 +177,7 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
             Assert.Equal(TopicField.Text, fields["summary"].TopicFieldDefault);
             Assert.Equal(TopicField.Hyperlink, fields["issuekey"].TopicFieldDefault);
-            Assert.Equal(TopicField.Notes, fields["description"].TopicFieldDefault);
+            Assert.Equal(new[] { TopicField.Notes }, fields["description"].TopicFieldOptionsDefault.ToArray());
             Assert.Equal(new[] { TopicField.Priority }, fields["priority"].TopicFieldOptionsDefault.ToArray());
             Assert.Equal(TopicField.Resource, fields["assignee"].TopicFieldDefault);
             Assert.Equal(TopicField.Tag, fields["status"].TopicFieldDefault);
@@ -345,6 +345,11 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal(new[] { "Alice" }, issue.GetFieldGroupValues("assignee"));
             Assert.Equal(new[] { "In Progress" }, issue.GetFieldGroupValues("status"));
             Assert.Empty(issue.GetFieldGroupValues("customfield_10020"));
+
+            // A Data Center user's name is the login; the group is the display name.
+            var dataCenterIssue = JObject.Parse(c_issue);
+            dataCenterIssue["fields"]["assignee"] = JObject.Parse(@"{ ""name"": ""alice"", ""key"": ""JIRAUSER10000"", ""displayName"": ""Alice Archer"" }");
+            Assert.Equal(new[] { "Alice Archer" }, JiraIssueUtilities.Deserialize(dataCenterIssue, c_names).GetFieldGroupValues("assignee"));
         }
 
         // The edit job: the edited topic against the issue as Jira has it now.
