@@ -16,7 +16,7 @@ namespace Elnerex.Wildcat.RestClient.Properties {
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://sharepoint-qa.example:18306/_vti_bin/UserGroup.asmx")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://sharepoint.example/_vti_bin/UserGroup.asmx")]
         public string Elnerex_Wildcat_RestClient_SharePointUserGroup_UserGroup {
             get {
                 return ((string)(this["Elnerex_Wildcat_RestClient_SharePointUserGroup_UserGroup"]));

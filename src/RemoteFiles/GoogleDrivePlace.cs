@@ -923,11 +923,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                                     request.SupportsAllDrives = true;
                                     var result = await request.ExecuteAsync(host.GetCancellationToken());
                                     
-                                    // parentItem.Ids is changed in place here, unlike the listing
-                                    // code, which copies the list first with ToList. If the retry
-                                    // policy runs this lambda again, a second id is appended to
-                                    // the same list.
-                                    var ids = parentItem.Ids;
+                                    var ids = parentItem.Ids.ToList();
                                     ids.Add(result.Id);
                                     var url = RemoteFileUtils.CreateUrl(ids, SchemeName);
                                     // The item info is read with CancellationToken.None so that a
@@ -1002,13 +998,15 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                                         request.SupportsAllDrives = true;
                                         var upload = await request.UploadAsync(host.GetCancellationToken());
 
-                                        // If the upload did not complete, fileInfo stays null and
-                                        // the method returns null rather than throwing.
+                                        // A failed upload throws its exception, for the retry
+                                        // policy and then the caller.
+                                        if (upload.Status == UploadStatus.Failed)
+                                            throw upload.Exception;
                                         if (upload.Status == UploadStatus.Completed)
                                         {
                                             body = request.ResponseBody;
 
-                                            var ids = parentItem.Ids;
+                                            var ids = parentItem.Ids.ToList();
                                             ids.Add(body.Id);
                                             var url = RemoteFileUtils.CreateUrl(ids, SchemeName);
                                             var fileData = await GetItemInfoAsync(client, body, new RemoteBriefItem(url), RemoteItem.EmjFields.All, host.GetCancellationToken());
@@ -1065,6 +1063,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                                         request.SupportsAllDrives = true;
                                         var upload = await request.UploadAsync(host.GetCancellationToken());
 
+                                        if (upload.Status == UploadStatus.Failed)
+                                            throw upload.Exception;
                                         if (upload.Status == UploadStatus.Completed)
                                         {
                                             body = request.ResponseBody;
@@ -1111,10 +1111,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                                 bool ret = false;
                                 using (var client = GetClient())
                                 {
-                                    // OpenOrCreate does not truncate the file. When the downloaded
-                                    // data is shorter than an existing local file, the old bytes
-                                    // after it remain.
-                                    using (Stream stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, RemoteConstants.FileBufferSize, useAsync: true))
+                                    using (Stream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, RemoteConstants.FileBufferSize, useAsync: true))
                                     {
                                         var request = client.Files.Get(briefItem.RawItemId);
                                         request.SupportsAllDrives = true;
@@ -1403,7 +1400,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 {
                     Item = new RemoteFolder(briefItem.Id)
                     {
-                        ParentId = "2",
+                        ParentId = "0",
                         Name = SharedDrives,
                         FolderType = RemoteFolder.EmjFolderType.Drive,
                         Permissions = new RemotePermissions()
@@ -1764,6 +1761,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             if (regKey != null)
             {
                 object contentType = regKey.GetValue("Content Type");
+                regKey.Dispose();
 
                 if (contentType != null)
                     mimeType = contentType.ToString();

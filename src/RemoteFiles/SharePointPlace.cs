@@ -488,9 +488,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
 
         public void ManagePermissions(string fileId, IRemoteRequestHost host)
         {
-            Login(host);
-
-            Process.Start(_twssSite.DisplayUri.ToString());
+            if (Login(host))
+            {
+                Process.Start(_twssSite.DisplayUri.ToString());
+            }
         }
 
         private void updateCurrentUserInfo()
@@ -1743,7 +1744,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                             // non-seekable one is always copied.
                             if (!dataStream.CanSeek || dataStream.Length != 0)
                             {
-                                using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.None, RemoteConstants.FileBufferSize, true))
+                                using (FileStream fileStream = new FileStream(path, FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, RemoteConstants.FileBufferSize, true))
                                 {
                                     await dataStream.CopyToAsync(
                                         fileStream, 
@@ -1804,7 +1805,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                             {
                                 if (!dataStream.CanSeek || dataStream.Length != 0)
                                 {
-                                    using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 4096, true))
+                                    using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
                                     {
                                         await dataStream.CopyToAsync(
                                                 fileStream,

@@ -260,6 +260,7 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
             var drives = await Run(() => place.GetFolderBriefItemsAsync(root[1], RemoteItem.EmjFields.BriefInfo, null, null, m_host));
             Assert.Equal("Team Drive", drives.Single().Name);
+            Assert.Equal("0", (await Run(() => place.GetFolderInfoAsync(root[1].Id, RemoteItem.EmjFields.All, m_host))).ParentId);
 
             var shared = await Run(() => place.GetFolderBriefItemsAsync(root[2], RemoteItem.EmjFields.All, null, null, m_host));
             var ideas = Assert.IsType<RemoteFile>(shared.Single());
@@ -374,9 +375,12 @@ namespace Elnerex.Wildcat.RestClient.Tests
 
             var updated = await Run(() => place.UploadFileAsync(TempFile(second), created.Id, m_host));
             Assert.Equal((ulong)second.Length, updated.Size);
-            download = TempFile();
+            // Over the longer first copy, which is replaced whole.
             Assert.True(await Run(() => place.DownloadFileAsync(download, created.Id, m_host)));
             Assert.Equal(second, File.ReadAllBytes(download));
+
+            var failed = await Assert.ThrowsAnyAsync<Exception>(() => Run(() => place.UploadFileAsync(TempFile(second), "no-such-file", m_host)));
+            Assert.Equal(GoogleDriveErrorInfo.ErrorCode.ItemNotFound.ToString(), failed.Message);
         }
 
         private static Form Dialog() => Application.OpenForms.OfType<BrowseRemoteFileForm>().FirstOrDefault();

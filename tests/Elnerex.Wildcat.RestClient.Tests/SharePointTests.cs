@@ -54,6 +54,8 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.False(signedIn);
             Assert.Contains("does not exist", shown);
             Assert.Null(nowhere.CurrentUser);
+            // Managing permissions after a failed sign-in opens nothing.
+            Assert.True(Drive(() => { nowhere.ManagePermissions("0", null); return true; }, form => CloseMessageBox(form) != null));
         }
 
         [Fact]
@@ -91,7 +93,8 @@ namespace Elnerex.Wildcat.RestClient.Tests
             RemoteFile file = Drive(() => m_place.OpenFile(null), Pick("Documents"), Pick("Plans"), Pick("Road map.txt"));
             Assert.Equal("Road map.txt", file.Name);
 
-            string local = Temp();
+            // Over a longer local file, which is replaced whole.
+            string local = Temp(new string('x', 100));
             Assert.True(await m_place.DownloadFileAsync(local, file.Id, null));
             Assert.Equal(Content("Documents", "Plans/Road map.txt"), File.ReadAllBytes(local));
         }
@@ -198,7 +201,7 @@ namespace Elnerex.Wildcat.RestClient.Tests
             Assert.Equal(await IdOf("Documents", "Plans/Review.txt"), file.Id);
             Assert.Equal("Bob Kim", file.CheckedOut.Owner.Name);
 
-            string local = Temp();
+            string local = Temp(new string('x', 100));
             Assert.True(await m_place.DownloadFileAsync(local, web, null));
             Assert.Equal(Content("Documents", "Plans/Review.txt"), File.ReadAllBytes(local));
         }
