@@ -70,8 +70,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             InitializeComponent();
             ((JiraDataCenterSignInModelKeeper)Resources["ModelKeeper"]).Model = ViewModel;
             DataContext = ViewModel;
-            // Forwards dispatcher idle time to Idle so the view model can run deferred work; this
-            // handler is never removed.
+            // Forwards dispatcher idle time to Idle so the view model can run deferred work, until
+            // the window closes.
             ComponentDispatcher.ThreadIdle += OnRunIdle;
         }
 
@@ -203,6 +203,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         /// <param name="e">        Event information. </param>
         private void OnClosed(object sender, EventArgs e)
         {
+            ComponentDispatcher.ThreadIdle -= OnRunIdle;
             ((IDisposable)WebView)?.Dispose();
         }
 

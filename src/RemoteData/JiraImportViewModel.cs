@@ -700,8 +700,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteData {
         }
       }
       catch (OperationCanceledException) {
-        // Cancellation is rethrown rather than shown as an error message.
-        throw;
+        // Cancellation is not shown as an error message, nor rethrown out of this async void
+        // handler.
       }
       catch (Exception exc) {
         DialogService?.ShowErrorMessage(string.Empty, exc);

@@ -148,6 +148,14 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             }
         }
 
+        /// <summary>   Executes the closed action. </summary>
+        /// <param name="sender">   Source of the event. </param>
+        /// <param name="e">        Event information. </param>
+        private void OnClosed(object sender, EventArgs e)
+        {
+            ComponentDispatcher.ThreadIdle -= OnRunIdle;
+        }
+
         /// <summary>   Executes the request clode window action. </summary>
         /// <param name="sender">   Source of the event. </param>
         /// <param name="e">        Event information. </param>

@@ -740,8 +740,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 var groupId = string.Empty;
 
                 // None gives an empty list; IssuesOnly takes the assignees of the query's filter;
-                // Group takes its members; All takes every user. Inactive users are included here.
-                switch (query.Options.Resources)
+                // Group takes its members; All, or no query, takes every user. Inactive users are
+                // included here.
+                switch (query?.Options.Resources)
                 {
                     case JiraQueryResources.None:
                         return new JArray();

@@ -27,10 +27,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 // The first call returns the default image and starts the avatar download. The
                 // Image binding refreshes when the download completes.
                 ImageSource rslt = AvatarImage ?? DefaultImage.Value;
-                if (AvatarImage == null)
+                // An empty or relative AvatarUrl keeps the default image.
+                if (AvatarImage == null && Uri.TryCreate(Data.AvatarUrl, UriKind.Absolute, out Uri avatarUri))
                 {
-                    // An empty or relative AvatarUrl makes the Uri constructor throw.
-                    AvatarImage = new BitmapImage(new Uri(Data.AvatarUrl));
+                    AvatarImage = new BitmapImage(avatarUri);
                     AvatarImage.DownloadCompleted += OnImageDownloadComplete;
                 }
                 return rslt;
