@@ -789,13 +789,13 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 
                 var startAt = 0;
                 var pageSize = c_maxPageSize;
-                var hasMoreIssues = true;
+                var hasMoreGroups = true;
                 var groups = new List<JiraItem>();
 
                 switch (Resource.ConnectionType)
                 {
                     case EmjRemoteConnectionType.Cloud:
-                        while (hasMoreIssues)
+                        while (hasMoreGroups)
                         {
                             if (startAt != 0) GC.Collect();
 
@@ -812,8 +812,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
 
                                 var responseValue = await response.Content.ReadAsJObjectAsync();
 
-                                if (responseValue["values"] is JArray issueArray)
-                                    groups.AddRange(issueArray.Select(j => new JiraItem
+                                if (responseValue["values"] is JArray groupArray)
+                                    groups.AddRange(groupArray.Select(j => new JiraItem
                                     {
                                         Id = j["groupId"]?.ToString() ?? string.Empty,
                                         Name = j["name"]?.ToString() ?? string.Empty
@@ -821,7 +821,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
 
                                 // Stops once the collected groups reach "total"; a missing total
                                 // stops after the first page.
-                                hasMoreIssues = (responseValue["total"]?.Value<int>() ?? 0) > groups.Count;
+                                hasMoreGroups = (responseValue["total"]?.Value<int>() ?? 0) > groups.Count;
                                 startAt += pageSize;
                             }
                         }
@@ -1406,10 +1406,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                 
                 var startAt = 0;
                 var pageSize = c_maxPageSize;
-                var hasMoreIssues = true;
+                var hasMoreUsers = true;
                 var allUsers = new List<JObject>();
 
-                while (hasMoreIssues)
+                while (hasMoreUsers)
                 {
                     if (startAt != 0) GC.Collect();
 
@@ -1525,7 +1525,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                         }
                     }
 
-                    hasMoreIssues = false;
+                    hasMoreUsers = false;
 
                     if (!string.IsNullOrEmpty(endpoint))
                     {
@@ -1551,7 +1551,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                                 // Paging stops at the first page shorter than pageSize (50). A
                                 // final page of exactly 50 costs one more request, which comes
                                 // back short or empty.
-                                hasMoreIssues = responseValue.Count == pageSize;
+                                hasMoreUsers = responseValue.Count == pageSize;
                                 startAt += pageSize;
                             }
                         }
