@@ -1928,21 +1928,21 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
              {
                  // Whatever the outcome, account data is marked to be read again.
                  m_readUserDataPostponed = true;
-                 async Task TokenWorker(HttpResponseMessage c)
+                 async Task TokenWorker(HttpResponseMessage response)
                  {
                      // 400, 401 and 403 mean the refresh was refused. Clearing the tokens removes
                      // the refresh token, so later calls skip the exchange and InitAsync offers
                      // sign-in instead. Any other failure status throws.
-                     if (c.StatusCode == HttpStatusCode.Unauthorized || c.StatusCode == HttpStatusCode.Forbidden 
-                                                                     || c.StatusCode == HttpStatusCode.BadRequest)
+                     if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.Forbidden 
+                                                                            || response.StatusCode == HttpStatusCode.BadRequest)
                      {
                          Tokens = JiraTokens.Empty;
                      }
                      else
                      {
-                         await c.EnsureJiraSuccessStatusCodeAsync();
-                         var t = await c.Content.ReadAsJObjectAsync();
-                         Tokens = JiraTokens.CreateTokensFromAuthResponce(t);
+                         await response.EnsureJiraSuccessStatusCodeAsync();
+                         var responseValue = await response.Content.ReadAsJObjectAsync();
+                         Tokens = JiraTokens.CreateTokensFromAuthResponce(responseValue);
                          // New tokens mean a new bearer header, so the API clients are rebuilt
                          // here.
                          BuildApiClients();
