@@ -1062,20 +1062,20 @@ namespace Elnerex.Wildcat.RestClient.RemoteData {
       }
       query.Mappings = new ObservableCollection<JiraQueryFieldMapping>(FieldMappings
           .Where(f => f.IsMapped).Select(f => new JiraQueryFieldMapping { FieldId = f.FieldId, TopicField = f.TopicField }));
-      var saveQueryChanges = false;
+      var discardQueryChanges = false;
       // IsCurrentQueryNew is true exactly when the snapshot is null, so the snapshot is non-null
       // whenever this comparison runs.
       var isQueryChanged = !IsCurrentQueryNew && !CurrentQuerySavedCopy.EqualsAsJsonObject<JiraQuery>(query);
       if (isQueryChanged && confirmChangeSaving) {
         if (DialogService != null) {
-          saveQueryChanges = !DialogService.ShowConfirmationWindow(UiResources.JiraSaveModifiedQuery,
+          discardQueryChanges = !DialogService.ShowConfirmationWindow(UiResources.JiraSaveModifiedQuery,
             string.Format(UiResources.JiraSaveModifiedQueryDetailsFormat, query.Name), UiResources.SaveCommand);
         }
-        if (saveQueryChanges) {
+        if (discardQueryChanges) {
           query.SetFromAsJsonObject(CurrentQuerySavedCopy);
         }
       }
-      if (isQueryChanged && !saveQueryChanges) {
+      if (isQueryChanged && !discardQueryChanges) {
         query.RenewId();
       }
     }
