@@ -843,10 +843,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             {
                 // Each element is mapped separately and the results are concatenated. A non-array
                 // element never returns null, so every element adds at least one entry.
-                var temp = ((JArray)value).SelectMany(v => MapFieldToResources(v)?.ToList()).Where(j => j != null).ToArray();
-                if (temp.Length > 0)
+                var resources = ((JArray)value).SelectMany(v => MapFieldToResources(v)?.ToList()).Where(j => j != null).ToArray();
+                if (resources.Length > 0)
                 {
-                    resourceArray = new JArray(temp);
+                    resourceArray = new JArray(resources);
                 }
             }
             else
@@ -863,14 +863,14 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                     }
                     // A name containing ";" is split into several resources that share the
                     // object's id. For example, "a;b" gives two entries with the same id.
-                    var temp = text.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(r =>
+                    var resources = text.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(r =>
                         new JObject
                         {
                             { "id", id },
                             { "name", r },
                         }
                     ).ToArray();
-                    resourceArray = new JArray(temp);
+                    resourceArray = new JArray(resources);
                 }
                 else
                 {
@@ -973,10 +973,10 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
             {
                 // Each element is mapped separately and the results are concatenated. Non-array
                 // elements always yield one comment.
-                var temp = ((JArray)value).SelectMany(v => MapFieldToComments(v)?.ToList()).Where(j => j != null).ToArray();
-                if (temp.Length > 0)
+                var comments = ((JArray)value).SelectMany(v => MapFieldToComments(v)?.ToList()).Where(j => j != null).ToArray();
+                if (comments.Length > 0)
                 {
-                    commentArray = new JArray(temp);
+                    commentArray = new JArray(comments);
                 }
             }
             else if (value is JObject)
