@@ -143,7 +143,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         /// The token endpoint is built by adding "token" under this address, so both follow
         /// BaseUri.
         /// </summary>
-        public String AuthorizationUri => new UriBuilder(BaseUri).AddPath($"{JiraRemoteDataClient.JiraRestAuthPath}").Uri.AbsoluteUri;
+        public String AuthorizationUri => new UriBuilder(BaseUri).AddPath(JiraRemoteDataClient.JiraRestAuthPath).Uri.AbsoluteUri;
 
         public IEnumerable<JiraResource> ExistingResources
         {
