@@ -19,17 +19,17 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
         {
             // Without an exception the dialog shows the message as given; with one, the exception
             // text is added on a new line using the ErrorFormat resource.
-            var m = message;
+            var text = message;
             if (e != null)
             {
-                m = String.Join("\n", m, String.Format(Resources.ErrorFormat, e.Message));
+                text = String.Join("\n", text, String.Format(Resources.ErrorFormat, e.Message));
             }
             // A null owner falls back to the ownerless MessageBox overload, so callers without a
             // window can still report errors.
             if (owner != null)
-                MessageBox.Show(owner, m, Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(owner, text, Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             else
-                MessageBox.Show(m, Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(text, Resources.MessageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         internal static string PrepareFieldNameForUi(string name, string fieldId)
