@@ -1550,7 +1550,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 {
                     Name = RootFolderName
                 },
-                new RemoteBase("2")
+                new RemoteBase(SharedDrivesId)
                 {
                     Name = SharedDrives
                 }
