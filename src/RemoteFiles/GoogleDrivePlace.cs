@@ -270,9 +270,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
 
             try
             {
-                var emfBrowserMode = BrowseRemoteFileForm.ConvertToBrowseFormType(mode);
+                var browseType = BrowseRemoteFileForm.ConvertToBrowseFormType(mode);
 
-                using (var dlg = new BrowseRemoteFileForm(this, Resources.GoogleDriveServiceName, emfBrowserMode, fileExtensions, "", "", "0")
+                using (var dlg = new BrowseRemoteFileForm(this, Resources.GoogleDriveServiceName, browseType, fileExtensions, "", "", "0")
                 {
                     Icon = System.Drawing.Icon.FromHandle(new System.Drawing.Bitmap(Resources.GoogleDriveSmall).GetHicon()),
                     CurrentFolderInfo = m_lastOpenFolder,
@@ -1514,9 +1514,9 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             // they are fetched separately before permissions are read from them.
             if (item.Capabilities == null)
             {
-                var request2 = client.Drives.Get(item.Id);
-                request2.Fields = "capabilities";
-                var drv = await request2.ExecuteAsync(cancellationToken ?? CancellationToken.None);
+                var capabilitiesRequest = client.Drives.Get(item.Id);
+                capabilitiesRequest.Fields = "capabilities";
+                var drv = await capabilitiesRequest.ExecuteAsync(cancellationToken ?? CancellationToken.None);
                 item.Capabilities = drv.Capabilities;
             }
 
