@@ -101,7 +101,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
 
         private static string RootFolderName { get { return Resources.AllFilesLabel; } }
         private static string SharedWithMeName { get { return Resources.SharedWithMe; } }
-        private static string SharedDrives { get { return Resources.TeamDrives; } }
+        private static string SharedDrivesName { get { return Resources.TeamDrives; } }
 
         private int LoginProgressFormVisibilityDelay
         {
@@ -1401,7 +1401,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                     Item = new RemoteFolder(briefItem.Id)
                     {
                         ParentId = "0",
-                        Name = SharedDrives,
+                        Name = SharedDrivesName,
                         FolderType = RemoteFolder.EmjFolderType.Drive,
                         Permissions = new RemotePermissions()
                         {
@@ -1552,7 +1552,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 },
                 new RemoteBase(SharedDrivesId)
                 {
-                    Name = SharedDrives
+                    Name = SharedDrivesName
                 }
             });
 
@@ -1664,7 +1664,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                         // shifts to index 3 and beyond.
                         if (IsSharedDriveRoot(id))
                         {
-                            pathCollection.Insert(1, new RemoteBase(SharedDrivesId) { Name = SharedDrives });
+                            pathCollection.Insert(1, new RemoteBase(SharedDrivesId) { Name = SharedDrivesName });
                             // The drive name comes from the cached m_sharedDrives list. If the
                             // drive is not in that list, the name is empty.
                             var rootName = m_sharedDrives.Find(drive => drive.Id == id)?.Name ?? string.Empty;
