@@ -929,7 +929,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                                     // The item info is read with CancellationToken.None so that a
                                     // folder already created on the server is still described,
                                     // even after the user cancels.
-                                    folderInfo = (await GetItemInfoAsync(client, result, new RemoteBriefItem(url), RemoteItem.EmjFields.All, System.Threading.CancellationToken.None)).Item as RemoteFolder;
+                                    folderInfo = (await GetItemInfoAsync(client, result, new RemoteBriefItem(url), RemoteItem.EmjFields.All, CancellationToken.None)).Item as RemoteFolder;
                                 }
                                 return folderInfo;
                             }, host.GetCancellationToken());
@@ -1711,7 +1711,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             return new RemoteBriefItem(RemoteFileUtils.CreateUrl(briefItem.Ids, SchemeName))
             {
                 Name = item.Name,
-                Type = item.MimeType == GoogleDrivePlace.FolderMIME
+                Type = item.MimeType == FolderMIME
                 ? RemoteBriefItem.EmjType.Folder
                 : RemoteBriefItem.EmjType.File
             };
@@ -1755,7 +1755,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             string mimeType = "application/unknown";
             // The extension is mapped through the Windows registry "Content Type" value. Unknown
             // or missing extensions fall back to application/unknown.
-            string ext = System.IO.Path.GetExtension(fileName).ToLower();
+            string ext = Path.GetExtension(fileName).ToLower();
             RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(ext);
 
             if (regKey != null)
