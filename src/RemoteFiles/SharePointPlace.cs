@@ -736,7 +736,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 if (item != null)
                 {
                     rf = await createRemoteFileAsync(fileAddress, requiredFields: requiredFields);
-                    buildCheckoutInformation(item, (RemoteFile)rf);
+                    buildCheckoutInformation(item, rf);
                 }
             }
 
@@ -1708,7 +1708,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                         if (pResult)
                         {
                             res = createRemoteFile(list, spFile, true);
-                            this.buildCheckoutInformation(spFile, (RemoteFile)res);
+                            this.buildCheckoutInformation(spFile, res);
                         }
                     }
                 }
