@@ -1362,8 +1362,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             // For first open dialog it should retrieve the list of available libraries
             if (folderAddress == "0" || folderAddress == _twssSite.Uri.ToString())
             {
-                var tmp = getFolderItems_root();
-                return tmp;
+                return getFolderItems_root();
             }
 
             O365Comm.Connectors.List spList = await getFolderItems_fillListAsync(folderAddress);
