@@ -1373,43 +1373,43 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             {
                 foreach (O365Comm.Connectors.Item item in spList.Items)
                 {
-                    RemoteItem d = null;
+                    RemoteItem remoteItem = null;
                     if (item.CanContainSubItems)
                     {
-                        d = new SharePointRemoteFolder(buildFileAddress(spList, item));
+                        remoteItem = new SharePointRemoteFolder(buildFileAddress(spList, item));
                     }
                     else
                     {
-                        d = new SharePointRemoteFile(buildFileAddress(spList, item))
+                        remoteItem = new SharePointRemoteFile(buildFileAddress(spList, item))
                         {
                             RequireExplicitCheckout = spList.RequireCheckout
                         };
-                        this.buildCheckoutInformation(item, (RemoteFile)d);
+                        this.buildCheckoutInformation(item, (RemoteFile)remoteItem);
                     }
                     if (requiredFields.HasFlag(RemoteItem.EmjFields.PathCollection))
-                        d.PathCollection = buildPathCollection(item);
-                    d.Owner = new RemoteUser(this.TrimUserIdFromAttribute(item.CreatedBy));
-                    d.Owner.Name = this.TrimUserNameFromAttribute(item.CreatedBy);
+                        remoteItem.PathCollection = buildPathCollection(item);
+                    remoteItem.Owner = new RemoteUser(this.TrimUserIdFromAttribute(item.CreatedBy));
+                    remoteItem.Owner.Name = this.TrimUserNameFromAttribute(item.CreatedBy);
                     if (item.CanContainSubItems)
                     {
-                        d.Name = item.FileName;
+                        remoteItem.Name = item.FileName;
                     }
                     else
                     {
-                        d.Name = item.FileName;
-                        d.Size = item.FileSize;
+                        remoteItem.Name = item.FileName;
+                        remoteItem.Size = item.FileSize;
                     }
-                    d.CreatedAt = item.CreatedOn;
-                    d.ModifiedAt = item.ModifiedOn;
-                    d.ParentId = folderAddress;
-                    d.Permissions = new RemotePermissions()
+                    remoteItem.CreatedAt = item.CreatedOn;
+                    remoteItem.ModifiedAt = item.ModifiedOn;
+                    remoteItem.ParentId = folderAddress;
+                    remoteItem.Permissions = new RemotePermissions()
                     {
                         CanOpen = item.CanOpen,
                         CanEdit = item.CanEdit,
                         CanDelete = item.CanDelete,
                         CanRename = item.CanEdit
                     };
-                    ret.Add(d);
+                    ret.Add(remoteItem);
                 }
             }
 
@@ -1731,8 +1731,8 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             bool res = false;
             try
             {
-                var cts = host.GetCancellationToken();
-                using (HttpResponseMessage response = await (await O365Comm.REST.IO.GetHttpClientAsync(_twssSite.Authorization, cts)).GetAsync(spRemoteAddress.OriginalUrl, HttpCompletionOption.ResponseHeadersRead, cts))
+                var ct = host.GetCancellationToken();
+                using (HttpResponseMessage response = await (await O365Comm.REST.IO.GetHttpClientAsync(_twssSite.Authorization, ct)).GetAsync(spRemoteAddress.OriginalUrl, HttpCompletionOption.ResponseHeadersRead, ct))
                 {
                     response.EnsureSuccessStatusCode();
                     using (Stream dataStream = await response.Content.ReadAsStreamAsync())
