@@ -11,7 +11,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
     /// </summary>
     internal class SharePointErrorInfo : IRemoteErrorInfo
     {
-        private const int c_nameExistsCode = -2130575257;
+        internal const int c_nameExistsCode = -2130575257;
 
         public SharePointErrorInfo(object code)
         {

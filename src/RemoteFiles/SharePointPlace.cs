@@ -1478,7 +1478,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
             }
             // Test: OneDrive with 3 levels
             //  Save Dialog: File with the same name does exist
-            catch (SPException spx) when (spx.SPCode == -2130575257)
+            catch (SPException spx) when (spx.SPCode == SharePointErrorInfo.c_nameExistsCode)
             {
                 throw new RemoteNameConflictException(spx.Message, spx);
             }
@@ -1937,7 +1937,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                     }
                 }
             }
-            catch (SPException spx) when (spx.SPCode == -2130575257)
+            catch (SPException spx) when (spx.SPCode == SharePointErrorInfo.c_nameExistsCode)
             {
                 throw new RemoteNameConflictException(spx.Message, spx);
             }
@@ -1974,7 +1974,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteFiles
                 columns["FileLeafRef"] = string.IsNullOrEmpty(fileNameWithExtansion) ? goodName : fileNameWithExtansion; // for others?
                 res = (await item.WriteAsync(columns, cancellationToken));
             }
-            catch (SPException spx) when (spx.SPCode == -2130575257)
+            catch (SPException spx) when (spx.SPCode == SharePointErrorInfo.c_nameExistsCode)
             {
                 throw new RemoteNameConflictException(spx.Message, spx);
             }
