@@ -911,7 +911,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                         {
                             await response.EnsureJiraSuccessStatusCodeAsync();
                             var projectArray = await response.Content.ReadAsJArrayAsync();
-                            projects = projectArray?.ToObject<List<JiraItem>>().CleanExtra();;
+                            projects = projectArray?.ToObject<List<JiraItem>>().CleanExtra();
                         }
                         break;
                     }
@@ -950,7 +950,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                             var responseValue = await response.Content.ReadAsJObjectAsync();
                             var filterArray = responseValue["values"] as JArray;
 
-                            filters = filterArray?.ToObject<List<JiraItem>>().CleanExtra();;
+                            filters = filterArray?.ToObject<List<JiraItem>>().CleanExtra();
                         }
                         break;
                     }
@@ -994,7 +994,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                             var responseValue = await response.Content.ReadAsJObjectAsync();
                             var filterArray = responseValue["values"] as JArray;
 
-                            filters = filterArray?.ToObject<List<JiraItem>>().CleanExtra();;
+                            filters = filterArray?.ToObject<List<JiraItem>>().CleanExtra();
                         }
                         break;
                     }
@@ -1060,7 +1060,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                  {
                      await response.EnsureJiraSuccessStatusCodeAsync();
                      var filterArray = await response.Content.ReadAsJArrayAsync();
-                     result = filterArray?.ToObject<List<JiraItem>>().CleanExtra();;
+                     result = filterArray?.ToObject<List<JiraItem>>().CleanExtra();
                  }
              }
              catch (Exception e)
@@ -1288,7 +1288,7 @@ namespace Elnerex.Wildcat.RestClient.RemoteData
                     await response.EnsureJiraSuccessStatusCodeAsync();
 
                     var responseValue = await response.Content.ReadAsJObjectAsync();
-                    var responseNames = responseValue["names"] as JObject;;
+                    var responseNames = responseValue["names"] as JObject;
                     
                     return JiraIssueUtilities.Deserialize(responseValue, responseNames);
                 }
